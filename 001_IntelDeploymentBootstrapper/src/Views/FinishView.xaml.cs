@@ -1,0 +1,24 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Intel.Deployment.Bootstrapper.ViewModels;
+
+namespace Intel.Deployment.Bootstrapper.Views
+{
+    /// <summary>
+    /// Interaction logic for FinishView.xaml
+    /// </summary>
+    public partial class FinishView : UserControl
+    {
+        /// <summary>
+        /// The view model is set as DataContext before InitializeComponent so bindings resolve
+        /// against it from the start.
+        /// </summary>
+        public FinishView(FinishViewModel model)
+        {
+            this.DataContext = model;
+            InitializeComponent();
+        }
+
+    }
+}
