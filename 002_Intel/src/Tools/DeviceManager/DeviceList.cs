@@ -112,9 +112,8 @@ namespace Intel.Tools.DeviceManager
                 SetupDEVGETF.DIGCF_PRESENT |        // Present - Be default, SetupDiGetClassDevs returns a handle to a device information set that contains all installed devices that are associated with the system. The DIGCF_PRESENT flag filters the list to include only devices that are currently present on the system.
                 SetupDEVGETF.DIGCF_ALLCLASSES);     // AllClasses - Return a list of installed devices for all device setup classes or registered device co-installers, not just those specified by the caller.
 
-            // SetupDiGetClassDevs reports failure with INVALID_HANDLE_VALUE (-1), not zero, so
-            // this check does not catch that case.
-            if (infoSet == IntPtr.Zero)
+            // SetupDiGetClassDevs reports failure with INVALID_HANDLE_VALUE (-1), not zero.
+            if (infoSet == new IntPtr(-1))
             {
                 throw new Exception("Failed to get device information list.");
             }

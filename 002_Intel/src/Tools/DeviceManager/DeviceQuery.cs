@@ -173,15 +173,13 @@ namespace Intel.Tools.DeviceManager
 
             using (StreamReader sr = new StreamReader(infPath))
             {
-                // The first line is read and never tested, so a [PackageInfo] header on line one
-                // is not found.
-                string line = sr.ReadLine();
+                string line;
 
                 string regex_SectionHeader = @"^\s*\[\s*(.+)\s*\]\s*$";
                 string regex_SectionPackageInfo = @"^\s*\[\s*PackageInfo\s*\]\s*$";
-                // The greedy (.+) keeps trailing spaces in the captured name. An inline comment
-                // after the value is also kept.
-                string regex_SectionName = @"^\s*Name\s*=\s*(.+)\s*$";
+                // The lazy (.+?) leaves trailing spaces out of the captured name. An inline comment
+                // after the value is kept.
+                string regex_SectionName = @"^\s*Name\s*=\s*(.+?)\s*$";
 
                 // Search for the [PackageInfo] Section
                 while (false == sr.EndOfStream)
