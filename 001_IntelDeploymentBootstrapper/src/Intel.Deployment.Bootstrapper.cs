@@ -1,3 +1,4 @@
+using System.Linq;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 namespace Intel.Deployment.Bootstrapper
@@ -17,5 +18,17 @@ namespace Intel.Deployment.Bootstrapper
         Repair,
         Modify,
         Install
+    }
+
+    public static class RunModeExtensions
+    {
+        /// <summary>
+        /// The inverse of Settings.RunModeDictionary; a mode that it lacks throws
+        /// InvalidOperationException.
+        /// </summary>
+        public static LaunchAction ToLaunchAction(this RunMode runMode)
+        {
+            return Settings.RunModeDictionary.First(pair => pair.Value == runMode).Key;
+        }
     }
 }

@@ -9,7 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
-using Intel.Tools.OperatingSystem;
 
 namespace Intel.Deployment.Bootstrapper
 {

@@ -34,6 +34,18 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         }
 
+        public Views.MainView Window
+        {
+            get;
+            private set;
+        }
+
+        public Dispatcher Dispatcher
+        {
+            get { return _Dispatcher; }
+            private set { _Dispatcher = value; }
+        }
+
         public Command Command
         {
             get { return BootstrapperApp.Current.Command;}

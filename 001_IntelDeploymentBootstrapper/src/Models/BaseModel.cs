@@ -1,0 +1,14 @@
+namespace Intel.Deployment.Bootstrapper.Models
+{
+    using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+
+    abstract class BaseModel
+    {
+        // Properties
+
+        protected Engine Engine
+        {
+            get { return BootstrapperApp.Current.Engine; }
+        }
+    }
+}

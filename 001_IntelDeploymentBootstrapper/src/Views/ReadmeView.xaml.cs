@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using Intel.Deployment.Bootstrapper.ViewModels;
+
+namespace Intel.Deployment.Bootstrapper.Views
+{
+    /// <summary>
+    /// Interaction logic for ReadmeView.xaml
+    /// </summary>
+    public partial class ReadmeView : UserControl
+    {
+        /// <summary>
+        /// The view model is set as DataContext before InitializeComponent so bindings resolve
+        /// against it from the start.
+        /// </summary>
+        public ReadmeView(ReadmeViewModel model)
+        {
+            this.DataContext = model;
+            InitializeComponent();
+        }
+    }
+}
