@@ -124,12 +124,15 @@ namespace Intel.Deployment.Bootstrapper.Models
                     // MSI payloads are read only from the AttachedContainer subfolder of the
                     // unbound bundle.
                     var msiFolder = tempFolder.GetSubfolder("AttachedContainer");
-                    foreach (var mapping in this.GetExtractionMappings(msiFolder))
+                    var mappings = this.GetExtractionMappings(msiFolder);
+                    var done = 0;
+                    foreach (var mapping in mappings)
                     {
                         var destination = folder.GetSubfolder(mapping.Destination);
                         this.RunMsiDbExe(this.MsiDbExe, mapping.MsiFile, destination.Path, mapping.CabFile);
                         var cabFile = Path.Combine(destination.Path, mapping.CabFile);
                         this.RunExtractionAndDeleteCab(cabFile, destination.Path);
+                        this.OnProgress(++done * 100 / mappings.Count);
                     }
                 }
 
@@ -178,7 +181,13 @@ namespace Intel.Deployment.Bootstrapper.Models
                     // Everything is extracted once into a temp folder and then copied into each OS
                     // and architecture folder. The MSIs are unpacked only once, however many
                     // copies are made.
-                    this.DoExtract(temp);
+                    error = this.DoExtract(temp);
+                    // A failed extraction is reported as it is, and nothing is copied.
+                    if (error != 0)
+                    {
+                        return error;
+                    }
+
                     string[] mupFolders = GetMupFolders();
                     // The destination list holds one folder per name from GetMupFolders.
                     var destinationFolders = mupFolders.Select(dir => folder.GetSubfolder(dir)).ToArray();
