@@ -91,6 +91,8 @@ namespace Intel.Deployment.Bootstrapper
         {
             try
             {
+                this.PrepareToRun();
+
                 Log.Current.WriteLine("Command line:");
                 Log.Current.WriteLine("Environment.CommandLine: " + Environment.CommandLine);
                 Log.Current.WriteLine("this.Command.GetCommandLineArgs(): " + String.Join(" ", this.Command.GetCommandLineArgs()));
