@@ -199,36 +199,47 @@ static device_t *find_device(void *device_info_set, const SP_DEVINFO_DATA *devic
     return &set->devices[device_info_data->DevInst - 1];
 }
 
+/* The device's field for a string property, or NULL for any other property. */
+static char *string_field(device_t *device, uint32_t property)
+{
+    switch (property)
+    {
+    case SPDRP_DEVICEDESC:
+        return device->description;
+    case SPDRP_DRIVER:
+        return device->driver;
+    case SPDRP_FRIENDLYNAME:
+        return device->friendly_name;
+    default:
+        return NULL;
+    }
+}
+
 int SetupDiGetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *device_info_data, uint32_t property,
                                      uint32_t *property_reg_data_type, uint8_t *property_buffer,
                                      uint32_t property_buffer_size, uint32_t *required_size)
 {
     device_t *device = find_device(device_info_set, device_info_data);
+    const char *text = device ? string_field(device, property) : NULL;
     uint8_t value[FIELD_SIZE + 1];
     uint32_t type = REG_SZ;
-    uint32_t size;
-    const char *text = NULL;
+    uint32_t size = 0;
 
     if (device == NULL)
         return 0;
 
-    switch (property)
+    if (text != NULL)
     {
-    case SPDRP_DEVICEDESC:
-        text = device->description;
-        break;
-    case SPDRP_DRIVER:
-        text = device->driver;
-        break;
-    case SPDRP_FRIENDLYNAME:
-        text = device->friendly_name;
-        break;
-    case SPDRP_CONFIGFLAGS:
+        size = strlen(text) + 1;
+        memcpy(value, text, size);
+    }
+    else if (property == SPDRP_CONFIGFLAGS)
+    {
         type = REG_DWORD;
         size = sizeof(uint32_t);
         memcpy(value, &device->config_flags, size);
-        break;
-    case SPDRP_HARDWAREID:
+    }
+    else if (property == SPDRP_HARDWAREID)
     {
         /* REG_MULTI_SZ: each ID ends with a NUL, and an empty string ends the list. */
         char ids[FIELD_SIZE];
@@ -236,7 +247,6 @@ int SetupDiGetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *dev
         char *rest = ids;
 
         type = REG_MULTI_SZ;
-        size = 0;
         copy_field(ids, device->hardware_ids);
         while ((id = strsep(&rest, ";")) != NULL)
         {
@@ -246,28 +256,14 @@ int SetupDiGetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *dev
             memcpy(value + size, id, strlen(id) + 1);
             size += strlen(id) + 1;
         }
-        if (size == 0)
-        {
-            errno = ERROR_INVALID_DATA;
-            return 0;
-        }
         value[size++] = '\0';
-        break;
-    }
-    default:
-        errno = ERROR_INVALID_DATA;
-        return 0;
     }
 
-    if (text != NULL)
+    /* A property that the device lacks: an empty string or list, or one that it never has. */
+    if (size <= 1)
     {
-        if (*text == '\0')
-        {
-            errno = ERROR_INVALID_DATA;
-            return 0;
-        }
-        size = strlen(text) + 1;
-        memcpy(value, text, size);
+        errno = ERROR_INVALID_DATA;
+        return 0;
     }
 
     if (property_reg_data_type != NULL)
@@ -289,46 +285,21 @@ int SetupDiSetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *dev
                                      const uint8_t *property_buffer, uint32_t property_buffer_size)
 {
     device_t *device = find_device(device_info_set, device_info_data);
-    char *field;
+    char *field = device ? string_field(device, property) : NULL;
 
     if (device == NULL)
         return 0;
 
-    switch (property)
-    {
-    case SPDRP_DEVICEDESC:
-        field = device->description;
-        break;
-    case SPDRP_DRIVER:
-        field = device->driver;
-        break;
-    case SPDRP_FRIENDLYNAME:
-        field = device->friendly_name;
-        break;
-    case SPDRP_CONFIGFLAGS:
-        if (property_buffer == NULL || property_buffer_size != sizeof(uint32_t))
-        {
-            errno = ERROR_INVALID_DATA;
-            return 0;
-        }
-        memcpy(&device->config_flags, property_buffer, sizeof(uint32_t));
-        field = NULL;
-        break;
-    default:
-        errno = ERROR_INVALID_DATA;
-        return 0;
-    }
-
     if (field != NULL)
     {
         /* The size may leave out the terminating NUL; an empty value removes the property. */
+        char text[FIELD_SIZE] = { 0 };
+
         if (property_buffer_size >= FIELD_SIZE || (property_buffer == NULL && property_buffer_size != 0))
         {
             errno = ERROR_INVALID_DATA;
             return 0;
         }
-        char text[FIELD_SIZE] = { 0 };
-
         if (property_buffer_size != 0)
             memcpy(text, property_buffer, property_buffer_size);
         if (strpbrk(text, "|\n") != NULL)
@@ -337,6 +308,15 @@ int SetupDiSetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *dev
             return 0;
         }
         copy_field(field, text);
+    }
+    else if (property == SPDRP_CONFIGFLAGS && property_buffer != NULL && property_buffer_size == sizeof(uint32_t))
+    {
+        memcpy(&device->config_flags, property_buffer, sizeof(uint32_t));
+    }
+    else
+    {
+        errno = ERROR_INVALID_DATA;
+        return 0;
     }
 
     if (!save_table(device_info_set))

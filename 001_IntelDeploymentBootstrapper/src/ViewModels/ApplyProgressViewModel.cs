@@ -15,13 +15,15 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
         }
 
         /// <summary>
-        /// Answering Cancel is how the apply page's cancel stops an apply.
+        /// Answering Cancel is how the apply page's cancel stops an apply. Progress is set outside
+        /// the lock: it waits for the view's thread, which may be waiting for the lock.
         /// </summary>
         private void OnProgress(object sender, ProgressEventArgs e)
         {
+            Progress = e.OverallPercentage;
+
             lock (ProgressMutex)
             {
-                Progress = e.OverallPercentage;
                 e.Result = MainViewModel.Canceled ? Result.Cancel : Result.Ok;
             }
         }
