@@ -11,6 +11,13 @@ namespace Intel.Deployment.Bootstrapper.Models
         public event EventHandler DowngradeDetected;
         public event DetectCompleteEvent DetectComplete;
 
+        // Fields
+
+        /// <summary>
+        /// The ids of the newer related bundles, which PlanModel plans for removal.
+        /// </summary>
+        public static List<string> BundlesToForceRemoval = new List<string>();
+
         // Constructors
 
         public DetectModel()
@@ -18,11 +25,6 @@ namespace Intel.Deployment.Bootstrapper.Models
             BootstrapperApp.Current.DetectRelatedBundle += this.OnDetectRelatedBundle;
             BootstrapperApp.Current.DetectComplete += this.OnDetectComplete;
         }
-
-        /// <summary>
-        /// The ids of the newer related bundles, which PlanModel plans for removal.
-        /// </summary>
-        public static List<string> BundlesToForceRemoval = new List<string>();
 
         // Actions
 
