@@ -292,10 +292,12 @@ int SetupDiSetDeviceRegistryProperty(void *device_info_set, SP_DEVINFO_DATA *dev
 
     if (field != NULL)
     {
-        /* The size may leave out the terminating NUL; an empty value removes the property. */
+        /* The size takes in the terminating NUL, as the registry asks of a REG_SZ value: the
+           table cannot hold a value without one. An empty value removes the property. */
         char text[FIELD_SIZE] = { 0 };
 
-        if (property_buffer_size >= FIELD_SIZE || (property_buffer == NULL && property_buffer_size != 0))
+        if (property_buffer_size >= FIELD_SIZE || (property_buffer == NULL && property_buffer_size != 0) ||
+            (property_buffer_size != 0 && property_buffer[property_buffer_size - 1] != '\0'))
         {
             errno = ERROR_INVALID_DATA;
             return 0;

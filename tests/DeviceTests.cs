@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Intel.Tools.DeviceManager;
 using Microsoft.Win32;
 using Xunit;
@@ -141,10 +142,10 @@ namespace Intel.Tests
             var exception = Assert.Throws<Exception>(() => Device.GetList());
             Assert.Equal("Failed to get device information list.", exception.Message);
 
-            // The failed list's finalizer asks for a set again: let it find a table.
-            Environment.SetEnvironmentVariable("SETUPAPI_DEVICE_TABLE", Path.Combine(folder, "devices.txt"));
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
+            // A failed list's finalizer asks for a set again and fails too; on the finalizer
+            // thread an exception would end the process, which the test host would not show.
+            object list = Activator.CreateInstance(typeof(DeviceList), true);
+            list.GetType().GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, null);
         }
 
         [Fact]

@@ -86,12 +86,18 @@ namespace Intel.Tools.DeviceManager
         #region Destructors
 
         /// <summary>
-        /// Releases the native set if Dispose was never called. An exception from Dispose here
-        /// would escape on the finalizer thread.
+        /// Releases the native set if Dispose was never called. An exception from Dispose is
+        /// dropped here, since on the finalizer thread it would end the process.
         /// </summary>
         ~DeviceList()
         {
-            this.Dispose();
+            try
+            {
+                this.Dispose();
+            }
+            catch
+            {
+            }
         }
 
         #endregion Destructors

@@ -177,9 +177,9 @@ namespace Intel.Tools.DeviceManager
 
                 string regex_SectionHeader = @"^\s*\[\s*(.+)\s*\]\s*$";
                 string regex_SectionPackageInfo = @"^\s*\[\s*PackageInfo\s*\]\s*$";
-                // The lazy (.+?) leaves trailing spaces out of the captured name. An inline comment
-                // after the value is kept.
-                string regex_SectionName = @"^\s*Name\s*=\s*(.+?)\s*$";
+                // The lazy (.+?) leaves trailing spaces and an inline ';' comment out of the
+                // captured name.
+                string regex_SectionName = @"^\s*Name\s*=\s*(.+?)\s*(;.*)?$";
 
                 // Search for the [PackageInfo] Section
                 while (false == sr.EndOfStream)
@@ -248,7 +248,8 @@ namespace Intel.Tools.DeviceManager
                     case RegistryValueKind.Binary:
                     case RegistryValueKind.MultiString:
                     case RegistryValueKind.QWord:
-                        return GetPropertyString(deviceInfoSet, ref devInfoData, flags);
+                        // A value that the device lacks reads as null, and is empty here too.
+                        return GetPropertyString(deviceInfoSet, ref devInfoData, flags) ?? string.Empty;
                 }
             }
 
@@ -459,8 +460,8 @@ namespace Intel.Tools.DeviceManager
 
             var devInfoData = device.DevInfoData;
             var buffer = Marshal.StringToHGlobalAuto(value);
-            // The size excludes the terminating null character. A null value throws here.
-            var bufferSize = value.Length * Marshal.SystemDefaultCharSize;
+            // The size includes the terminating null character. A null value throws here.
+            var bufferSize = (value.Length + 1) * Marshal.SystemDefaultCharSize;
 
             try
             {
