@@ -251,11 +251,20 @@ namespace Intel.Deployment.Bootstrapper.Models
         private TempFolder UnbindToTempFolder()
         {
             var temp = TempFolder.Create();
-            Log.Current.WriteLine("Unbinding to temporary folder: " + temp.Path);
-            var unbinder = new Unbinder();
-            unbinder.Unbind(BundleExe, OutputType.Bundle, temp.Path);
-            unbinder.DeleteTempFiles();
-            Log.Current.WriteLine("Completed unbinding.");
+            try
+            {
+                Log.Current.WriteLine("Unbinding to temporary folder: " + temp.Path);
+                var unbinder = new Unbinder();
+                unbinder.Unbind(BundleExe, OutputType.Bundle, temp.Path);
+                unbinder.DeleteTempFiles();
+                Log.Current.WriteLine("Completed unbinding.");
+            }
+            catch
+            {
+                // The caller never receives a folder that failed to unbind, so it is removed here.
+                temp.Dispose();
+                throw;
+            }
             return temp;
         }
 
@@ -311,29 +320,25 @@ namespace Intel.Deployment.Bootstrapper.Models
 
         private static void RunProcess(string exe, string args, string setCurrentDirectory)
         {
+            var currentDirectory = Directory.GetCurrentDirectory();
             try
             {
-                var currentDirectory = Directory.GetCurrentDirectory();
                 if (!string.IsNullOrWhiteSpace(setCurrentDirectory))
                 {
                     Log.Current.WriteLine("Setting current directory: " + setCurrentDirectory);
                     // The working directory applies to the whole process, so the original one is
-                    // put back after the child process exits.
+                    // put back after the child process exits, or fails to start.
                     Directory.SetCurrentDirectory(setCurrentDirectory);
                 }
 
-                Process p = new Process();
-                p.StartInfo = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, UseShellExecute = false };
-
-                Log.Current.WriteLine("Starting process: exe: '{0}' args: '{1}'", exe, args);
-                p.Start();
-                p.WaitForExit();
-                Log.Current.WriteLine("Process exited with error code: " + p.ExitCode);
-
-                if (!string.IsNullOrWhiteSpace(setCurrentDirectory))
+                using (Process p = new Process())
                 {
-                    Log.Current.WriteLine("Resetting current directory: " + currentDirectory);
-                    Directory.SetCurrentDirectory(currentDirectory);
+                    p.StartInfo = new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, UseShellExecute = false };
+
+                    Log.Current.WriteLine("Starting process: exe: '{0}' args: '{1}'", exe, args);
+                    p.Start();
+                    p.WaitForExit();
+                    Log.Current.WriteLine("Process exited with error code: " + p.ExitCode);
                 }
             }
             catch (Exception e)
@@ -341,6 +346,14 @@ namespace Intel.Deployment.Bootstrapper.Models
                 // Any exception is rethrown with the command line attached. A nonzero exit code
                 // from the child is only logged.
                 throw new Exception(string.Format("Process failed: '{0}' '{1}'", exe, args), e);
+            }
+            finally
+            {
+                if (!string.IsNullOrWhiteSpace(setCurrentDirectory))
+                {
+                    Log.Current.WriteLine("Resetting current directory: " + currentDirectory);
+                    Directory.SetCurrentDirectory(currentDirectory);
+                }
             }
         }
 
