@@ -36,9 +36,9 @@ namespace Intel.Deployment.Bootstrapper.Models
             }
             private set
             {
-                // Assigning the same instance raises nothing. The value must not be null, because
-                // the notifications below read its View.
-                if (!IsSameView(_CurrentViewModel, value))
+                // Assigning the same instance raises nothing, and neither does null (a view that
+                // is not configured), since the notifications below read its View.
+                if (value != null && !IsSameView(_CurrentViewModel, value))
                 {
                     _CurrentViewModel = value;
                     // Raised on the new view's dispatcher, so the setter may be reached from a
@@ -132,7 +132,8 @@ namespace Intel.Deployment.Bootstrapper.Models
                     {
                         Log.Current.WriteException("Current view is Interaction[0] view, cannot go 'Back' from this view.");
 
-                        // After the log entry, the view still moves back to the detection view.
+                        // After the log entry, the view still moves back to the detection view,
+                        // when there is one.
                         CurrentViewModel = DetectionViewModel;
                     }
                     else {

@@ -367,8 +367,8 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                                     ViewManager.NextView();
                                 }
                                 else {
-                                    // Error 1639 is logged here and planning still goes ahead
-                                    // below, because display is below Full in this branch.
+                                    // Error 1639 is logged here, and the run ends with it below,
+                                    // unplanned, because display is below Full in this branch.
                                     Log.Current.WriteException(new Exception("Downgrade detected in non-interactive mode, and is not forced.", new System.ComponentModel.Win32Exception(1639)));
                                 }
                             }
@@ -386,16 +386,23 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                     }
                 }
                 // Reduced display has no pages to click through, so planning starts without user
-                // input; modify needs the full UI and is only logged.
+                // input, unless a downgrade is not forced; modify needs the full UI. Both end the
+                // run with error 1639.
                 if (Settings.Current.Display < Display.Full) {
                     switch (Settings.Current.RunMode) {
                         case RunMode.Install:
                         case RunMode.Repair:
                         case RunMode.Uninstall:
-                            Plan(Settings.Current.RunMode);
+                            if (Settings.Current.RunMode == RunMode.Install && Downgrade && !Settings.Current.ForceDowngrade) {
+                                OnError(new Models.SuccessEventArgs(1639));
+                            }
+                            else {
+                                Plan(Settings.Current.RunMode);
+                            }
                             break;
                         case RunMode.Modify:
                             Log.Current.WriteException(new Exception(" Error: Settings.Current.RunMode == RunMode.Modify && Settings.Current.Display != Display.Full"));
+                            OnError(new Models.SuccessEventArgs(1639));
                             break;
                         default:
                             Log.Current.WriteException(new Exception(" Error, invalid value: Settings.Current.RunMode = " + Settings.Current.RunMode));
@@ -429,6 +436,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
             }
             else {
                 State = InstallationState.Failed;
+                OnError(e);
             }
         }
 
@@ -481,6 +489,8 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         void ExtractModel_ExtractComplete(object sender, Models.SuccessEventArgs e)
         {
+            // The extraction's error code becomes the exit result, whatever the display.
+            BootstrapperApp.Current.Result = e.ErrorCode;
             switch (Settings.Current.Display) {
                 case Display.None:
                     Dispatcher.InvokeShutdown();
@@ -508,10 +518,17 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
 
         private void OnError(Models.SuccessEventArgs e)
         {
-            // The error code becomes the exit result even when no error page can be shown.
+            // The error code becomes the exit result even when no error page can be shown; then
+            // the run ends, as after apply.
             BootstrapperApp.Current.Result = e.ErrorCode;
             if (Settings.Current.Display == Display.Full) {
                 ViewManager.GoToErrorView(ErrorViewModel, e.ErrorCode);
+            }
+            else if (Settings.Current.Display <= Display.None) {
+                Dispatcher.InvokeShutdown();
+            }
+            else if (Settings.Current.Display == Display.Passive) {
+                Window.CloseThreadSafe();
             }
         }
 
