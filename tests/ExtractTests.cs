@@ -51,18 +51,17 @@ namespace Intel.Tests
         }
 
         /// <summary>
-        /// A test double of Burn's engine: it keeps the log lines and has no variables.
+        /// A test double of Burn's engine: it keeps the log lines, and extraction calls nothing else
+        /// before unbinding fails.
         /// </summary>
         private class TestEngine : IBootstrapperEngine
         {
-            private const int E_NOTFOUND = unchecked((int)0x80070490);
-
             public readonly List<string> LogLines = new List<string>();
 
-            public void GetPackageCount(out int pcPackages) { pcPackages = 0; }
-            public int GetVariableNumeric(string wzVariable, out long pllValue) { pllValue = 0; return E_NOTFOUND; }
-            public int GetVariableString(string wzVariable, IntPtr wzValue, ref int pcchValue) { return E_NOTFOUND; }
-            public int GetVariableVersion(string wzVariable, out long pqwValue) { pqwValue = 0; return E_NOTFOUND; }
+            public void GetPackageCount(out int pcPackages) { throw new NotSupportedException(); }
+            public int GetVariableNumeric(string wzVariable, out long pllValue) { throw new NotSupportedException(); }
+            public int GetVariableString(string wzVariable, IntPtr wzValue, ref int pcchValue) { throw new NotSupportedException(); }
+            public int GetVariableVersion(string wzVariable, out long pqwValue) { throw new NotSupportedException(); }
             public int FormatString(string wzIn, StringBuilder wzOut, ref int pcchOut) { throw new NotSupportedException(); }
             public int EscapeString(string wzIn, StringBuilder wzOut, ref int pcchOut) { throw new NotSupportedException(); }
             public void EvaluateCondition(string wzCondition, out bool pf) { throw new NotSupportedException(); }
@@ -75,7 +74,7 @@ namespace Intel.Tests
             public void SetVariableNumeric(string wzVariable, long llValue) { throw new NotSupportedException(); }
             public void SetVariableString(string wzVariable, IntPtr wzValue) { throw new NotSupportedException(); }
             public void SetVariableVersion(string wzVariable, long qwValue) { throw new NotSupportedException(); }
-            public void CloseSplashScreen() { }
+            public void CloseSplashScreen() { throw new NotSupportedException(); }
             public void Detect(IntPtr hwndParent) { throw new NotSupportedException(); }
             public void Plan(LaunchAction action) { throw new NotSupportedException(); }
             public int Elevate(IntPtr hwndParent) { throw new NotSupportedException(); }
