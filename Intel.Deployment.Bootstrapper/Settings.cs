@@ -20,7 +20,7 @@ namespace Intel.Deployment.Bootstrapper
         /// Exit code returned for every rejected switch combination, whether from the setter
         /// conflict, the Verify steps or the unsupported-argument check.
         /// </summary>
-        private const int ErrorInvalidCommandLine = 1639;
+        internal const int ErrorInvalidCommandLine = 1639;
 
         /// <summary>
         /// Nullable so the getter can tell "not given on the command line" apart from an explicit
@@ -298,9 +298,9 @@ namespace Intel.Deployment.Bootstrapper
 
         private void ApplyDetectionRequiredRules()
         {
-            // Depends on the numeric order of RunMode: only modes whose value is 5 or more need
+            // Depends on the order of RunMode: only Uninstall and the modes after it need
             // detection, so reordering the enum changes this result.
-            DetectionRequired = (int)RunMode >= 5;
+            DetectionRequired = RunMode >= RunMode.Uninstall;
         }
 
         // ======================================================================

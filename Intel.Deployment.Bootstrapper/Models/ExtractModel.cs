@@ -142,8 +142,8 @@ namespace Intel.Deployment.Bootstrapper.Models
             {
                 Log.Current.WriteException(e);
                 // The first failing mapping stops the loop, so later mappings are not processed.
-                // Files already extracted stay where they are, and the result is 20007.
-                error = 20007;
+                // Files already extracted stay where they are, and the result is Error.Extract.
+                error = Error.Extract;
             }
 
             return error;
@@ -202,7 +202,7 @@ namespace Intel.Deployment.Bootstrapper.Models
             catch (Exception e)
             {
                 Log.Current.WriteException(e);
-                error = 20007;
+                error = Error.Extract;
             }
 
             return error;

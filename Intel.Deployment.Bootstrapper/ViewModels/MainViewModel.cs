@@ -369,7 +369,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                                 else {
                                     // Error 1639 is logged here, and the run ends with it below,
                                     // unplanned, because display is below Full in this branch.
-                                    Log.Current.WriteException(new Exception("Downgrade detected in non-interactive mode, and is not forced.", new System.ComponentModel.Win32Exception(1639)));
+                                    Log.Current.WriteException(new Exception("Downgrade detected in non-interactive mode, and is not forced.", new System.ComponentModel.Win32Exception(Settings.ErrorInvalidCommandLine)));
                                 }
                             }
                             else {
@@ -394,7 +394,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                         case RunMode.Repair:
                         case RunMode.Uninstall:
                             if (Settings.Current.RunMode == RunMode.Install && Downgrade && !Settings.Current.ForceDowngrade) {
-                                OnError(new Models.SuccessEventArgs(1639));
+                                OnError(new Models.SuccessEventArgs(Settings.ErrorInvalidCommandLine));
                             }
                             else {
                                 Plan(Settings.Current.RunMode);
@@ -402,7 +402,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
                             break;
                         case RunMode.Modify:
                             Log.Current.WriteException(new Exception(" Error: Settings.Current.RunMode == RunMode.Modify && Settings.Current.Display != Display.Full"));
-                            OnError(new Models.SuccessEventArgs(1639));
+                            OnError(new Models.SuccessEventArgs(Settings.ErrorInvalidCommandLine));
                             break;
                         default:
                             Log.Current.WriteException(new Exception(" Error, invalid value: Settings.Current.RunMode = " + Settings.Current.RunMode));
