@@ -47,7 +47,7 @@ namespace Intel.Deployment.Bootstrapper
             if (dispatcherObject.Dispatcher.CheckAccess())
                 OnPropertyChanged(propertyName);
             else
-                dispatcherObject.Dispatcher.Invoke((System.Action)(() => OnPropertyChanged(propertyName)));
+                dispatcherObject.Dispatcher.Invoke(() => OnPropertyChanged(propertyName));
         }
 
         /// <summary>

@@ -51,10 +51,10 @@ namespace Intel.Deployment.Bootstrapper.Views
                 }
                 else
                 {
-                    ContentGrid.Dispatcher.Invoke(new Action(() =>
+                    ContentGrid.Dispatcher.Invoke(() =>
                     {
                         UpdateCurrentViewModel(viewManager.CurrentViewModel.View);
-                    }));
+                    });
                 }
             }
         }

@@ -27,7 +27,7 @@ namespace Intel.Deployment.Bootstrapper.Views
             if (this.Dispatcher.CheckAccess())
                 this.Close();
             else
-                this.Dispatcher.Invoke((System.Action)(() => this.Close()));
+                this.Dispatcher.Invoke(() => this.Close());
         }
     }
 }

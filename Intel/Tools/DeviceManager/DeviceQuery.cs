@@ -304,9 +304,7 @@ namespace Intel.Tools.DeviceManager
                     buffer, bufferSize, out outRequiredSize))
                 {
                     // Copy buffer into object managed by caller
-                    int value = BitConverter.ToInt32(buffer, 0);
-
-                    return value;
+                    return BitConverter.ToInt32(buffer, 0);
                 }
 
                 throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -378,9 +376,7 @@ namespace Intel.Tools.DeviceManager
                     buffer, bufferSize, out outRequiredSize))
                 {
                     // Copy buffer into object managed by caller
-                    string value = Marshal.PtrToStringAuto(buffer);
-
-                    return value;
+                    return Marshal.PtrToStringAuto(buffer);
                 }
 
                 throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -534,9 +530,7 @@ namespace Intel.Tools.DeviceManager
                     buffer, bufferSize, out outRequiredSize))
                 {
                     // Copy buffer into object managed by caller
-                    string[] hardwareIDs = PtrToStringArrayAuto(buffer);
-
-                    return hardwareIDs;
+                    return PtrToStringArrayAuto(buffer);
                 }
 
                 throw new Win32Exception(Marshal.GetLastWin32Error());
