@@ -340,7 +340,7 @@ namespace Intel.Deployment.Bootstrapper.ViewModels
             DetectModel.DetectState();
         }
 
-        void DetectModel_DowngradeDetected(object sender, EventArgs ee)
+        void DetectModel_DowngradeDetected(object sender, EventArgs e)
         {
             Downgrade = true;
         }

@@ -122,14 +122,14 @@ namespace Intel.Tools.DeviceManager
 
             Message.Relay("Reading Difx registry key values");
 
-            string reboot, returnCode_Penum, driverPath;
+            string reboot, difx64Return, driverPath;
             // OpenSubKey returns null if the key is missing, and the GetValue extension would then
             // throw.
             using (RegistryKey difxKey = Registry.LocalMachine.OpenSubKey(DifxKeyPath, true))
             {
                 reboot = difxKey.GetValueOrEmptyString("Reboot");
                 driverPath = difxKey.GetValueOrEmptyString("DriverPath");
-                returnCode_Penum = difxKey.GetValueOrEmptyString("Difx64Return");
+                difx64Return = difxKey.GetValueOrEmptyString("Difx64Return");
             }
 
             Message.Relay("Deleting Difx registry key");
@@ -141,7 +141,7 @@ namespace Intel.Tools.DeviceManager
             needsReboot = reboot.Equals("yes", StringComparison.InvariantCultureIgnoreCase);
             driverStorePath = driverPath;
             // A missing or non-numeric return value is treated as success (0).
-            if (false == int.TryParse(returnCode_Penum, out returnCode))
+            if (false == int.TryParse(difx64Return, out returnCode))
             {
                 returnCode = 0;
             }
